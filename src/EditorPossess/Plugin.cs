@@ -3,10 +3,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using System.Reflection;
-using Characters;
-using PathologicalGames;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace EditorPossess
 {

@@ -97,13 +97,27 @@ namespace EditorPossess
                 {
                     Enter();
                 }
+                WriteStatus();
             }
             catch (Exception e)
             {
                 _failed++;
                 _lastAction = "error: " + e.GetType().Name + ": " + e.Message;
                 Plugin.LogWarn("[possess] " + e);
+                WriteStatus();
             }
+        }
+
+        // The feedback, for the diagnostics file.
+        private void WriteStatus()
+        {
+            try
+            {
+                System.IO.File.WriteAllText(Plugin.StatusFile(),
+                    "pressed: " + _pressed + "\nentered: " + _entered + "\nfailed: " + _failed
+                    + "\nlast action: " + _lastAction + "\n");
+            }
+            catch { }
         }
 
         private void LateUpdate()
@@ -223,7 +237,10 @@ namespace EditorPossess
             _pitch = 0f;
             _possessing = true;
             _entered++;
-            SetupHud();
+            if (Plugin.CfgUseGameHud.Value)
+            {
+                SetupHud();
+            }
             StartHud();
             _lastAction = "possessing '" + _unit.name + "'";
             Plugin.LogInfo("[possess] " + _lastAction);
@@ -322,6 +339,7 @@ namespace EditorPossess
             _api = null;
             _weapons = null;
             StopHud();
+            ClearAimHighlight();
             _lastAction = "released control (" + reason + ")";
             Plugin.LogInfo("[possess] " + _lastAction);
         }
@@ -364,6 +382,7 @@ namespace EditorPossess
             Quaternion rotation = Quaternion.Euler(_pitch, _yaw, 0f);
             _camera.transform.rotation = rotation;
             _camera.transform.position = CameraTarget(rotation);
+            UpdateAimHighlight();
 
             if (_input != null)
             {

@@ -11,11 +11,11 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public enum KeyCode { None, Space, C, F, Mouse0, Mouse1 }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Collide = 2 }
 
     public class Object
     {
@@ -72,18 +72,27 @@ namespace UnityEngine
             GameObject copy = original.Copy(null, copies);
             foreach (Component c in copies.Values.OfType<Component>())
             {
-                for (Type t = c.GetType(); t != typeof(Component); t = t.BaseType)
+                foreach (FieldInfo field in Fields(c.GetType()))
                 {
-                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (field.GetValue(c) is Object target && copies.TryGetValue(target, out Object mapped))
                     {
-                        if (field.GetValue(c) is Object target && copies.TryGetValue(target, out Object mapped))
-                        {
-                            field.SetValue(c, mapped);
-                        }
+                        field.SetValue(c, mapped);
                     }
                 }
             }
             return copy;
+        }
+
+        // The fields a component's own classes declare, below Component.
+        internal static IEnumerable<FieldInfo> Fields(Type type)
+        {
+            for (Type t = type; t != typeof(Component); t = t.BaseType)
+            {
+                foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    yield return field;
+                }
+            }
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
@@ -152,7 +161,7 @@ namespace UnityEngine
 
         internal GameObject Copy(Transform parent, Dictionary<Object, Object> copies)
         {
-            var copy = new GameObject(name) { _active = _active, ownScene = new Scene("UnitCreator") };
+            var copy = new GameObject(name) { _active = _active };
             copies[this] = copy;
             copies[transform] = copy.transform;
             copy.transform.SetParent(parent, false);
@@ -162,12 +171,9 @@ namespace UnityEngine
             foreach (Component c in components.Where(c => !(c is Transform)))
             {
                 var clone = (Component)Activator.CreateInstance(c.GetType());
-                for (Type t = c.GetType(); t != typeof(Component); t = t.BaseType)
+                foreach (FieldInfo field in Fields(c.GetType()))
                 {
-                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        field.SetValue(clone, field.GetValue(c));
-                    }
+                    field.SetValue(clone, field.GetValue(c));
                 }
                 copies[c] = copy.Attach(clone);
             }

@@ -46,8 +46,7 @@ namespace UnityEngine
                 }
                 foreach (Component c in go.components.ToArray())
                 {
-                    c._destroyed = true;
-                    Loaded.Remove(c);
+                    Destroy(c);
                 }
                 go.transform.SetParent(null, true);
             }

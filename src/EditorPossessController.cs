@@ -1,10 +1,8 @@
 using System;
 using System.Reflection;
-using BepInEx.Configuration;
 using HarmonyLib;
 using InControl;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Landfall.TABS;
 using Landfall.TABS.AI;
 using Landfall.TABS.UnitEditor;

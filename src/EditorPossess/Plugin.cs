@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using HarmonyLib;
 using System.Reflection;
 using UnityEngine;
 
@@ -60,7 +59,7 @@ namespace EditorPossess
         {
             try
             {
-                string dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                string dir = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 if (string.IsNullOrEmpty(dir)) dir = ".";
                 return System.IO.Path.Combine(dir, "EditorPossess_status.txt");
             }

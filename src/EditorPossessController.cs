@@ -958,13 +958,13 @@ namespace EditorPossess
                         }
                         for (int j = 0; j < events.Length; j++)
                         {
-                            object spookyEvent = events.GetValue(j);
-                            if (spookyEvent == null)
+                            object eventInstance = events.GetValue(j);
+                            if (eventInstance == null)
                             {
                                 continue;
                             }
-                            FieldInfo conditionsField = spookyEvent.GetType().GetField("conditions");
-                            Array conditions = conditionsField != null ? conditionsField.GetValue(spookyEvent) as Array : null;
+                            FieldInfo conditionsField = eventInstance.GetType().GetField("conditions");
+                            Array conditions = conditionsField != null ? conditionsField.GetValue(eventInstance) as Array : null;
                             if (conditions == null)
                             {
                                 continue;
@@ -1455,42 +1455,42 @@ namespace EditorPossess
             {
                 if (_unit != null)
                 {
-                    ConditionalEvent[] events = _unit.GetComponentsInChildren<ConditionalEvent>();
-                    for (int i = 0; i < events.Length; i++)
+                    ConditionalEvent[] moves = _unit.GetComponentsInChildren<ConditionalEvent>();
+                    for (int i = 0; i < moves.Length; i++)
                     {
-                        ConditionalEvent move = events[i];
+                        ConditionalEvent move = moves[i];
                         if (move == null || !move.controllableByPlayer)
                         {
                             continue;
                         }
-                        Array conditions = move.events;
-                        if (conditions == null)
+                        Array events = move.events;
+                        if (events == null)
                         {
                             continue;
                         }
-                        for (int e = 0; e < conditions.Length; e++)
+                        for (int e = 0; e < events.Length; e++)
                         {
-                            object ev = conditions.GetValue(e);
-                            if (ev == null)
+                            object eventInstance = events.GetValue(e);
+                            if (eventInstance == null)
                             {
                                 continue;
                             }
-                            FieldInfo conditionsField = ev.GetType().GetField("conditions");
-                            Array condition = conditionsField != null ? conditionsField.GetValue(ev) as Array : null;
-                            if (condition == null)
+                            FieldInfo conditionsField = eventInstance.GetType().GetField("conditions");
+                            Array conditions = conditionsField != null ? conditionsField.GetValue(eventInstance) as Array : null;
+                            if (conditions == null)
                             {
                                 continue;
                             }
-                            for (int c = 0; c < condition.Length; c++)
+                            for (int c = 0; c < conditions.Length; c++)
                             {
-                                object cond = condition.GetValue(c);
-                                if (cond == null)
+                                object condition = conditions.GetValue(c);
+                                if (condition == null)
                                 {
                                     continue;
                                 }
-                                Type type = cond.GetType();
+                                Type type = condition.GetType();
                                 FieldInfo typeField = type.GetField("conditionType");
-                                if (typeField == null || typeField.GetValue(cond).ToString() != "Cooldown")
+                                if (typeField == null || typeField.GetValue(condition).ToString() != "Cooldown")
                                 {
                                     continue;
                                 }
@@ -1498,11 +1498,11 @@ namespace EditorPossess
                                 FieldInfo counterField = type.GetField("counter");
                                 if (valueField != null)
                                 {
-                                    moveMax = Convert.ToSingle(valueField.GetValue(cond));
+                                    moveMax = Convert.ToSingle(valueField.GetValue(condition));
                                 }
                                 if (counterField != null)
                                 {
-                                    moveCounter = Convert.ToSingle(counterField.GetValue(cond));
+                                    moveCounter = Convert.ToSingle(counterField.GetValue(condition));
                                 }
                             }
                         }

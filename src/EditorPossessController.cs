@@ -156,12 +156,11 @@ namespace EditorPossess
             _camera = _manager.m_Camera;
             _freeCamera = _manager.m_FreeCamera;
             _spinner = _manager.m_CameraSpinner;
-            Unit unit = UnitNearScreenCenter();
-            if (unit == null)
+            _unit = UnitNearScreenCenter();
+            if (_unit == null)
             {
-                unit = FindTestUnit();
+                _unit = FindTestUnit();
             }
-            _unit = unit;
             if (_unit == null)
             {
                 _lastAction = "no unit to control";
@@ -528,10 +527,9 @@ namespace EditorPossess
             {
                 // The game's third person offset: along the view, up, and
                 // to the side of the character's facing.
-                Vector3 local = _originalOffset;
-                offset = scale * (rotation * Vector3.forward * local.z
-                    + Vector3.up * local.y
-                    + (forwardObject != null ? forwardObject.right : Vector3.right) * local.x);
+                offset = scale * (rotation * Vector3.forward * _originalOffset.z
+                    + Vector3.up * _originalOffset.y
+                    + (forwardObject != null ? forwardObject.right : Vector3.right) * _originalOffset.x);
             }
             else
             {
